@@ -51,7 +51,6 @@ namespace PurplePlusDCAuth
             Dictionary<string, string> namedArgs = new (StringComparer.OrdinalIgnoreCase);
             
             logMessages = args?.Contains("--log", StringComparer.OrdinalIgnoreCase) == true;
-            logMessages = true;
             WriteLogToFile("log enabled");
 
             // Joins all arguments and splits on "--", so "--clientId=abc --redirectUri=\"x\""
