@@ -41,6 +41,7 @@ namespace PurplePlusDCAuth
         {
             if (!logMessages) return;
 
+            Directory.CreateDirectory(purpleLogFolder);
             StreamWriter sw = new StreamWriter($"{purpleLogFolder}\\PurplePlusWAMLogs.txt", true);
             sw.WriteLine($"{DateTime.Now}: {message}");
             sw.Close();
