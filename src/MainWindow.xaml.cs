@@ -129,11 +129,11 @@ namespace PurplePlusDCAuth
 
             if (parsedArgs.TryGetValue("clientId", out var foundclientId))
             {
-                clientId = foundclientId as string;
+                clientId = foundclientId;
             }
             if (parsedArgs.TryGetValue("redirectUri", out var foundredirectUri))
             {
-                redirectUri = foundredirectUri as string;
+                redirectUri = foundredirectUri;
             }
             if (parsedArgs.ContainsKey("logout"))
             {
