@@ -174,8 +174,7 @@ namespace PurplePlusDCAuth
             var expClaim = token.Claims.First(c => c.Type == "exp").Value;
             // The DateTime from an offset has Unspecified kind but holds UTC, which matches the
             // UtcNow comparison below.
-            var expiryDateTime = DateTimeOffset.FromUnixTimeSeconds(long.Parse(expClaim)).DateTime;
-            return expiryDateTime;
+            return DateTimeOffset.FromUnixTimeSeconds(long.Parse(expClaim)).DateTime;
         }
         /// <summary>
         /// Returns null on any failure so that the caller falls back to the interactive window.
